@@ -637,11 +637,9 @@ namespace Welmelio.Nmea2000
             if ((_updateState & UpdateState.StandDown) == UpdateState.StandDown)
             {
                 _updateState &= ~UpdateState.StandDown;
-                _updateState |= UpdateState.IgnoreStandDown;
-                // This condition is never true, because IgnoreStandDown was set just above. A
-                // stand-down therefore falls through to the normal work on this tick.
                 if ((_updateState & UpdateState.IgnoreStandDown) != UpdateState.IgnoreStandDown)
                 {
+                    _updateState |= UpdateState.IgnoreStandDown;
                     _actionTimer.Start();
                     return;
                 }
