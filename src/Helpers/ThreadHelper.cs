@@ -15,9 +15,6 @@ namespace Welmelio.Helpers
         /// </summary>
         public static void FireAndForget(Delegate handler, params object[] args)
         {
-            if (handler == null)
-                throw new ArgumentNullException("handler");
-
             ThreadPool.QueueUserWorkItem(delegate
             {
                 try
