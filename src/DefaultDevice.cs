@@ -447,9 +447,10 @@ namespace Welmelio.Nmea2000
         private void TestIfVerified()
         {
             // Lonely blocks verification, so a device that is timing out is not reported as
-            // verified.
+            // verified, and Verified blocks it too, so it is reported only once.
             if ((_updateState & (UpdateState.NeedIso | UpdateState.NeedSourceInfo |
-                UpdateState.NeedProductInfo | UpdateState.NeedWindSourceInfo | UpdateState.Lonely)) == 0)
+                UpdateState.NeedProductInfo | UpdateState.NeedWindSourceInfo | UpdateState.Lonely |
+                UpdateState.Verified)) == 0)
             {
                 _updateState |= UpdateState.Verified;
                 this.FireEvent(_verified);
@@ -702,12 +703,11 @@ namespace Welmelio.Nmea2000
                 {
                     if ((_updateState & UpdateState.NeedSourceInfo) == UpdateState.NeedSourceInfo)
                     {
-                        // A reply to this query goes to the packet handler, which clears Waiting
-                        // only through GetInfoFromPgn. Source replies alone leave Waiting set, so
-                        // these ticks keep adding to the wait count.
+                        // The query goes to every node and a device need not answer it, so these
+                        // ticks do not count as waiting.
                         GetSourceInfo();
                         _actionTimer.Interval = GetActionTime(1);
-                        _updateState |= UpdateState.Waiting;
+                        _updateState &= ~UpdateState.Waiting;
                         _actionTimer.Start();
                     }
                     else

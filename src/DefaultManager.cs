@@ -419,8 +419,7 @@ namespace Welmelio.Nmea2000
 					if (_found.ContainsKey(dev.Nmea2000Address))
 						_found.Remove(dev.Nmea2000Address);
 
-					// Verified can fire more than once for the same device. Only the first one
-					// adds it and raises DeviceVerified.
+					// Only a device not yet in _verified is added and raises DeviceVerified.
 					if (!_verified.ContainsKey(dev.Nmea2000Address))
 					{
 						//Don't spam if multiple packets from same guy--DEEP WATER!

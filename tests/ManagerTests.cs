@@ -62,10 +62,13 @@ namespace Welmelio.Nmea2000.Tests
                 Assert.Equal(3, manager.GetDevicesVerified().Length);
                 Assert.Same(compass, Assert.Single(manager.GetDevicesVerified(DataSources.Compass)));
 
-                // more traffic from a verified device verifies it again, but is not reported again
+                // more traffic from a verified device is not reported again
+                int again = 0;
+                compass.Verified += delegate(object sender, EventArgs e) { Interlocked.Increment(ref again); };
                 bus.Transmit(TestBus.CompassAddress, 255, new StandInPgn(127250u));
                 Thread.Sleep(200);
                 Assert.Empty(verified);
+                Assert.Equal(0, again);
             }
         }
 

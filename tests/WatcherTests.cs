@@ -40,6 +40,8 @@ namespace Welmelio.Nmea2000.Tests
             StandInBus bus = new StandInBus(TestBus.OwnAddress, compass);
             using (DefaultManager manager = new DefaultManager(bus))
             {
+                // shorter than its source queries take, which need no answer
+                manager.TimeoutInMilliseconds = 2000;
                 BlockingCollection<INmea2000Device> verified = TestBus.Collect(h => manager.DeviceVerified += h);
                 BlockingCollection<INmea2000Device> timedOut = TestBus.Collect(h => manager.DeviceTimeout += h);
                 manager.Connect();
