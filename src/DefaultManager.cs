@@ -184,11 +184,17 @@ namespace Welmelio.Nmea2000
 		{
 			if (!_connected)
 			{
-				// The dictionaries are cleared without taking _deviceLock. This relies on no
-				// packet handler running yet, since the handlers are attached on the lines that
-				// follow.
-				_found.Clear();
-				_verified.Clear();
+				// Devices kept from before a Disconnect are disposed, so that their timers stop and
+				// none of them can time out later and remove a new device at its address.
+				lock (_deviceLock)
+				{
+					foreach (DefaultDevice dev in _found.Values)
+						dev.Dispose();
+					foreach (DefaultDevice dev in _verified.Values)
+						dev.Dispose();
+					_found.Clear();
+					_verified.Clear();
+				}
 				
 				_source.FastPacketReceived += _sourceEventHandler;
 				_source.MultiPacketReceived += _sourceEventHandler;
@@ -214,8 +220,8 @@ namespace Welmelio.Nmea2000
 				_source.FastPacketReceived -= _sourceEventHandler;
 				_source.MultiPacketReceived -= _sourceEventHandler;
 				_source.SinglePacketReceived -= _sourceEventHandler;
-				// Devices stay in the dictionaries after disconnecting. The next Connect clears
-				// them without disposing them.
+				// Devices stay in the dictionaries after disconnecting. The next Connect disposes
+				// and clears them.
 				_connected = false;
 			}
 		}
@@ -245,17 +251,21 @@ namespace Welmelio.Nmea2000
 
 					// The foreach casts to DefaultDevice, so every stored device must be a
 					// DefaultDevice. Only the packet handler adds devices, and it always creates
-					// that type.
-					foreach (DefaultDevice dev in _found.Values)
+					// that type. The lock keeps a device's timeout or verification on another
+					// thread from changing the dictionaries while they are walked.
+					lock (_deviceLock)
 					{
-						dev.Dispose();
+						foreach (DefaultDevice dev in _found.Values)
+						{
+							dev.Dispose();
+						}
+						_found.Clear();
+						foreach (DefaultDevice dev in _verified.Values)
+						{
+							dev.Dispose();
+						}
+						_verified.Clear();
 					}
-					_found.Clear();
-					foreach (DefaultDevice dev in _verified.Values)
-					{
-						dev.Dispose();
-					}
-					_verified.Clear();
 				}
 
 				_disposed = true;
