@@ -70,7 +70,7 @@ namespace Welmelio.Nmea2000
         private object _eventLock;
 
         [NonSerialized()]
-        private EventHandler<Nmea2000PgnEventArgs> _eventDude;
+        private EventHandler<Nmea2000PgnEventArgs> _sourceEventHandler;
 
         private INmea2000DataSource _source;
 
@@ -83,7 +83,7 @@ namespace Welmelio.Nmea2000
         /// random number generator used to inject "human-like" randomness into retry
         /// intervals
         /// </summary>
-        private Random _wacky;
+        private Random _random;
 
         private UpdateState _updateState;
         private object _testedSourceLock;
@@ -278,7 +278,7 @@ namespace Welmelio.Nmea2000
             // cover thread safe hooks
             _eventLock = new object();
             _testedSourceLock = new object();
-            _wacky = new Random();
+            _random = new Random();
 
             _testedSources = new List<uint>();
 
@@ -296,13 +296,13 @@ namespace Welmelio.Nmea2000
             GetInfoFromPgn(cause.PgnData);
             
             // register for a flood of data...
-            _eventDude = new EventHandler<Nmea2000PgnEventArgs>(_source_PacketReceived);
+            _sourceEventHandler = new EventHandler<Nmea2000PgnEventArgs>(_source_PacketReceived);
             // The same handler also gets SinglePacketSent, so requests this node sends itself pass
             // through the other-address branch too.
-            _source.FastPacketReceived += _eventDude;
-            _source.MultiPacketReceived += _eventDude;
-            _source.SinglePacketReceived += _eventDude;
-            _source.SinglePacketSent += _eventDude;
+            _source.FastPacketReceived += _sourceEventHandler;
+            _source.MultiPacketReceived += _sourceEventHandler;
+            _source.SinglePacketReceived += _sourceEventHandler;
+            _source.SinglePacketSent += _sourceEventHandler;
 
             // start timeout timer
             _actionTimer = new System.Timers.Timer();
@@ -352,10 +352,10 @@ namespace Welmelio.Nmea2000
                         _actionTimer.Stop();
                     if (null != _source)
                     {
-                        _source.SinglePacketSent -= _eventDude;
-                        _source.FastPacketReceived -= _eventDude;
-                        _source.MultiPacketReceived -= _eventDude;
-                        _source.SinglePacketReceived -= _eventDude;
+                        _source.SinglePacketSent -= _sourceEventHandler;
+                        _source.FastPacketReceived -= _sourceEventHandler;
+                        _source.MultiPacketReceived -= _sourceEventHandler;
+                        _source.SinglePacketReceived -= _sourceEventHandler;
                         _source = null;
                     }
                     if (null != _actionTimer)
@@ -384,20 +384,20 @@ namespace Welmelio.Nmea2000
         /// </summary>
         private void FireEvent(EventHandler eventToFire)
         {
-            Delegate[] eventDudes = null;
+            Delegate[] invokers = null;
 
-            // the event dudes list has to be thread-safe protected
+            // the invocation list has to be thread-safe protected
             // because Add/Remove can occur outside a lock
             lock (_eventLock)
             {
                 if (eventToFire != null)
-                    eventDudes = eventToFire.GetInvocationList();
+                    invokers = eventToFire.GetInvocationList();
             }
-            if (eventDudes != null)
+            if (invokers != null)
             {
-                foreach (EventHandler eventDude in eventDudes)
+                foreach (EventHandler handler in invokers)
                 {
-                    ThreadHelper.FireAndForget(eventDude, this, EventArgs.Empty);
+                    ThreadHelper.FireAndForget(handler, this, EventArgs.Empty);
                 }
             }
         }
@@ -526,7 +526,7 @@ namespace Welmelio.Nmea2000
             double actionTime = 
                 packetsToWaitFor * BestTimeSinglePacketResponseInMilliseconds * 2;
             // the bus is chatty, so allow extra time plus some randomness
-            actionTime *= 2 + _wacky.NextDouble();
+            actionTime *= 2 + _random.NextDouble();
             return actionTime;
         }
 

@@ -16,11 +16,11 @@ namespace Welmelio.Nmea2000
         /// <summary>
         /// Instance of a <see cref="Nmea2000DeviceEventArgs"/>.
         /// </summary>
-        /// <param name="newGuy">A device to embed in the event.</param>
-		public Nmea2000DeviceEventArgs(INmea2000Device newGuy)
+        /// <param name="device">A device to embed in the event.</param>
+		public Nmea2000DeviceEventArgs(INmea2000Device device)
 			: base()
 		{
-			_device = newGuy;
+			_device = device;
 		}
 
         /// <summary>
