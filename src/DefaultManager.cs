@@ -308,7 +308,7 @@ namespace Welmelio.Nmea2000
 		{
 			Pgn.Pgn59904 isoRequest = e.PgnPacket.PgnData as Pgn59904;
 			DefaultDevice dev;
-			bool found;
+			bool isNew;
 
 			if (isoRequest != null)
 			{
@@ -334,32 +334,32 @@ namespace Welmelio.Nmea2000
 					//See if it is an ISO AddressClaim and see if it is a new device
 					if (isoAddress != null)
 					{
-						found = true;
+						isNew = true;
 
 						// The same unique id under a new address is treated as already known and
 						// is not added again, so one device never appears twice.
-						foreach (INmea2000Device dev2 in _found.Values)
+						foreach (INmea2000Device known in _found.Values)
 						{
-							if (dev2.Nmea2000UniqueId == isoAddress.Nmea2000UniqueId)
+							if (known.Nmea2000UniqueId == isoAddress.Nmea2000UniqueId)
 							{
-								found = false;
+								isNew = false;
 								break;
 							}
 						}
 
-						if (found)
+						if (isNew)
 						{
-							foreach (INmea2000Device dev2 in _verified.Values)
+							foreach (INmea2000Device known in _verified.Values)
 							{
-								if (dev2.Nmea2000UniqueId == isoAddress.Nmea2000UniqueId)
+								if (known.Nmea2000UniqueId == isoAddress.Nmea2000UniqueId)
 								{
-									found = false;
+									isNew = false;
 									break;
 								}
 							}
 						}
 
-						if (found)
+						if (isNew)
 						{
 							// A new device starts in _found and moves to _verified only when its
 							// Verified event fires.
