@@ -133,12 +133,12 @@ namespace Welmelio.Nmea2000
 
         public bool IsVerified
         {
-            get { return ((_updateState & UpdateState.Verified) == UpdateState.Verified) ? true : false; }
+            get { return (_updateState & UpdateState.Verified) == UpdateState.Verified; }
         }
 
         public bool IsDead
         {
-            get { return ((_updateState & UpdateState.Dead) == UpdateState.Dead) ? true : false; }
+            get { return (_updateState & UpdateState.Dead) == UpdateState.Dead; }
         }
 
         public byte Nmea2000Address
@@ -272,7 +272,7 @@ namespace Welmelio.Nmea2000
 
             if (timeoutInMilliseconds < MinimumTimeoutAllowedInMilliseconds)
                 throw new ArgumentOutOfRangeException("timeoutInMilliseconds", 
-                    "must be >= " + (MinimumTimeoutAllowedInMilliseconds) + " milliseconds");
+                    "must be >= " + MinimumTimeoutAllowedInMilliseconds + " milliseconds");
 
 
             // cover thread safe hooks
@@ -433,10 +433,9 @@ namespace Welmelio.Nmea2000
                     _testedSources.Add(sourceToTest);
                 }
                 // send it out
-                Pgn59904 pgnTest = new Pgn59904(sourceToTest);
                 // Sent to every node (0xFF), not only this device, so any node providing the PGN
                 // may reply.
-                _source.SendPgn(pgnTest, 0xFF);
+                _source.SendPgn(new Pgn59904(sourceToTest), 0xFF);
                 return false;
             }
 
@@ -663,8 +662,7 @@ namespace Welmelio.Nmea2000
             {
                 if (_timeSpentWaiting > this._timeoutInMilliseconds)
                 {
-                    Pgn59904 ourQueryPgn = new Pgn59904(60928u);
-                    _source.SendPgn(ourQueryPgn, Nmea2000Address);
+                    _source.SendPgn(new Pgn59904(60928u), Nmea2000Address);
                     // for the ISO address claim, we're going to try twice,
                     // so we're putting 1 "half" ahead of the curve...
                     _actionTimer.Interval = _timeoutInMilliseconds >> 1;
@@ -684,9 +682,7 @@ namespace Welmelio.Nmea2000
                 if ((_updateState & UpdateState.NeedIso) == UpdateState.NeedIso 
                     || (_updateState & UpdateState.NewBorn) == 0)
                 {
-                    Pgn59904 pgnVerify;
-                    pgnVerify = new Pgn59904(60928u);
-                    _source.SendPgn(pgnVerify, Nmea2000Address);
+                    _source.SendPgn(new Pgn59904(60928u), Nmea2000Address);
                     if ((_updateState & UpdateState.Waiting) == UpdateState.Waiting)
                     {
                         _actionTimer.Interval *= RetryRelaxationTimeoutMultiplier;
@@ -714,9 +710,7 @@ namespace Welmelio.Nmea2000
                     {
                         if ((_updateState & UpdateState.NeedProductInfo) == UpdateState.NeedProductInfo)
                         {
-                            Pgn59904 pgnInformation;
-                            pgnInformation = new Pgn59904(126996u);
-                            _source.SendPgn(pgnInformation, Nmea2000Address);
+                            _source.SendPgn(new Pgn59904(126996u), Nmea2000Address);
                             if ((_updateState & UpdateState.Waiting) == UpdateState.Waiting)
                             {
                                 _actionTimer.Interval *= RetryRelaxationTimeoutMultiplier;
@@ -734,9 +728,7 @@ namespace Welmelio.Nmea2000
                         {
                             if ((_updateState & UpdateState.NeedWindSourceInfo) == UpdateState.NeedWindSourceInfo)
                             {
-                                Pgn59904 pgnWindSource;
-                                pgnWindSource = new Pgn59904(130306u);
-                                _source.SendPgn(pgnWindSource, Nmea2000Address);
+                                _source.SendPgn(new Pgn59904(130306u), Nmea2000Address);
                                 if ((_updateState & UpdateState.Waiting) == UpdateState.Waiting)
                                 {
                                     // The wind source is optional: if one retry gets no answer,

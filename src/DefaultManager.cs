@@ -204,10 +204,9 @@ namespace Welmelio.Nmea2000
 				_connected = true;
 
 				//Send an ISO Claim Request to get everyone to talk
-				Pgn59904 requestPgn = new Pgn59904(IsoAddressClaimPgn);
 				// Sent on every connect, whatever the throttle time says. It does not update
 				// _lastTimeISOReqestWasSent.
-				_source.SendPgn(requestPgn, GlobalAddress);
+				_source.SendPgn(new Pgn59904(IsoAddressClaimPgn), GlobalAddress);
 			}
 		}
 		/// <summary>
@@ -290,10 +289,9 @@ namespace Welmelio.Nmea2000
 			{
 				foreach (EventHandler<Nmea2000DeviceEventArgs> handler in invokers)
 				{
-					EventHandler<Nmea2000DeviceEventArgs> localEvent = (EventHandler<Nmea2000DeviceEventArgs>)handler;
 					// Each handler is started separately. One slow or throwing subscriber does not
 					// hold up the others or the packet thread.
-					ThreadHelper.FireAndForget(localEvent, this, data);
+					ThreadHelper.FireAndForget(handler, this, data);
 				}
 			}
 		}
@@ -306,7 +304,7 @@ namespace Welmelio.Nmea2000
 		/// </summary>
 		private void _source_PacketReceived(object sender, Nmea2000PgnEventArgs e)
 		{
-			Pgn.Pgn59904 isoRequest = e.PgnPacket.PgnData as Pgn59904;
+			Pgn59904 isoRequest = e.PgnPacket.PgnData as Pgn59904;
 			DefaultDevice dev;
 			bool isNew;
 
@@ -329,7 +327,7 @@ namespace Welmelio.Nmea2000
 				if (!_verified.ContainsKey(e.PgnPacket.SourceAddress) &&
 					!_found.ContainsKey(e.PgnPacket.SourceAddress))
 				{
-					Pgn.Pgn60928 isoAddress = e.PgnPacket.PgnData as Pgn.Pgn60928;
+					Pgn60928 isoAddress = e.PgnPacket.PgnData as Pgn60928;
 
 					//See if it is an ISO AddressClaim and see if it is a new device
 					if (isoAddress != null)
@@ -384,8 +382,7 @@ namespace Welmelio.Nmea2000
 						if (span.TotalMilliseconds > DontSendISORequestPeriodInMilliseconds)
 						{
 							//If we receive a fast packet whose address had not been claimed yet
-							Pgn59904 requestPgn = new Pgn59904(IsoAddressClaimPgn);
-							_source.SendPgn(requestPgn, GlobalAddress);
+							_source.SendPgn(new Pgn59904(IsoAddressClaimPgn), GlobalAddress);
 							// The timestamp is set only after SendPgn returns. If the send throws,
 							// the next unknown packet will try again.
 							_lastTimeISOReqestWasSent = DateTime.Now;
